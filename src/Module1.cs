@@ -44,6 +44,36 @@ internal partial class Module1 {
 	[FixedAddressValueType]
 	internal unsafe static delegate*<void>* __onexitbegin_app_domain;
 
+	internal enum __scrt_native_startup_state {
+		uninitialized,
+		initializing,
+		initialized
+	}
+
+	internal static __scrt_native_startup_state __scrt_current_native_startup_state;
+
+	internal static uint __scrt_native_dllmain_reason;
+
+	internal static bool lu;
+
+	// Set while the process exit callbacks are still to run.
+	internal static bool lw;
+
+	// Set while this module owns the native start-up state.
+	internal static bool ma;
+
+	internal static bool md;
+
+	// How many domains have this module initialized.
+	internal static int lx;
+
+	// Begin, end and size in slots of the module's exit list, like those of the domain's list.
+	internal unsafe static delegate*<void>* mn;
+
+	internal unsafe static delegate*<void>* mr;
+
+	internal static uint mo;
+
 	[DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
 	[SecurityCritical]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -56,199 +86,227 @@ internal partial class Module1 {
 	[SecurityCritical]
 	public unsafe static extern void* EncodePointer(void* _Ptr);
 
+	[DllImport("libc", EntryPoint = "malloc")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void* NewArray(uint size);
 
+	[DllImport("libc", EntryPoint = "free")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void DeleteArray(void* block);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport("winstubs", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal unsafe static extern int WideCharToMultiByte(uint codePage, uint flags, char* wideText, int wideLength, sbyte* multiByteText, int multiByteLength, sbyte* defaultChar, int* usedDefaultChar);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcp140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void __ExceptionPtrCopy(void* destination, void* source);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcp140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void __ExceptionPtrDestroy(void* exceptionPtr);
 
+	[DllImport("libc", EntryPoint = "free")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void DeleteArray(void* block, uint size);
 
+	[DllImport("libc", EntryPoint = "free")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void delete(void* block, uint size);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal unsafe static extern void __std_exception_destroy(__std_exception_data* data);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void __std_exception_copy(__std_exception_data* source, __std_exception_data* destination);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("ucrtbase.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void FreeString(sbyte* text);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern int opj_end_compress(void** codec, void** stream);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern int opj_encode(void** codec, void** stream);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern int opj_start_compress(void** codec, opj_image* image, void** stream);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	internal unsafe static extern int opj_setup_encoder(void** codec, opj_cparameters* parameters, opj_image* image);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void** opj_create_compress(CODEC_FORMAT format);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	internal unsafe static extern opj_image* opj_image_create(uint componentCount, opj_image_comptparm* componentParameters, COLOR_SPACE colorSpace);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void opj_set_default_encoder_parameters(opj_cparameters* parameters);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal unsafe static extern int fclose(_iobuf* file);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern uint fread(void* buffer, uint elementSize, uint count, _iobuf* file);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("winstubs", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal unsafe static extern int fopen_s(_iobuf** file, sbyte* fileName, sbyte* mode);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	internal unsafe static extern void* opj_image_data_alloc(uint size);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	internal unsafe static extern void opj_image_data_free(void* data);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	internal unsafe static extern int opj_end_decompress(void** codec, void** stream);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	internal unsafe static extern int opj_decode(void** codec, void** stream, opj_image* image);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern int opj_read_header(void** stream, void** codec, opj_image** image);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	internal unsafe static extern int opj_setup_decoder(void** codec, opj_dparameters* parameters);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	internal unsafe static extern void opj_set_default_decoder_parameters(opj_dparameters* parameters);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	internal unsafe static extern void** opj_create_decompress(CODEC_FORMAT format);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void opj_stream_set_user_data_length(void** stream, ulong length);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void** opj_stream_default_create(int isInput);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void** opj_stream_create_default_file_stream(sbyte* fileName, int isReadStream);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void opj_image_destroy(opj_image* image);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void opj_destroy_codec(void** codec);
 
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void opj_stream_destroy(void** stream);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal unsafe static extern void _CxxThrowException(void* exceptionObject, _s__ThrowInfo* throwInfo);
 
+	[DllImport("libc", EntryPoint = "malloc")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void* @new(uint size);
 
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("ucrtbase.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern void _invalid_parameter_noinfo_noreturn();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	internal unsafe static extern void* memmove(void* destination, void* source, uint count);
 
+	[DllImport("vcruntime140.dll", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void* _getFiberPtrId();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("ucrtbase.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void _cexit();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void Sleep(uint milliseconds);
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	internal static extern void abort();
 
+	[DllImport("vcruntime140.dll", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void __security_init_cookie();
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	internal unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("ucrtbase.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void terminate();
@@ -714,6 +772,27 @@ internal partial class Module1 {
 	}
 
 	/// <summary>
+	/// Assigns _Count characters and a terminating zero. They are copied into the current buffer
+	/// while they fit its capacity (offset 20); a longer text gets a new heap buffer of _Count + 1
+	/// bytes, whose pointer goes in the first word.
+	/// </summary>
+	internal unsafe static std.cy* qh(std.cy* p, sbyte* _Ptr, uint _Count) {
+		sbyte* data = StringData(p);
+		if (_Count > (uint)*(int*)((nint)p + 20)) {
+			data = (sbyte*)NewArray(_Count + 1u);
+			if (16u <= (uint)*(int*)((nint)p + 20)) {
+				DeleteArray(*(void**)p);
+			}
+			*(sbyte**)p = data;
+			*(int*)((nint)p + 20) = (int)_Count;
+		}
+		MoveChars(data, _Ptr, _Count);
+		*(int*)((nint)p + 16) = (int)_Count;
+		data[_Count] = 0;
+		return p;
+	}
+
+	/// <summary>
 	/// Same three size tiers as AllocateBlock. Memory obtained here must be released by code that
 	/// knows about the aligned header.
 	/// </summary>
@@ -1012,6 +1091,51 @@ internal partial class Module1 {
 		return 0;
 	}
 
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool sp() {
+		return AppDomain.CurrentDomain.IsDefaultAppDomain();
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool sq() {
+		return !AppDomain.CurrentDomain.IsDefaultAppDomain();
+	}
+
+	internal static void st() {
+		defaultDomainFlag = true;
+	}
+
+	internal unsafe static void th(b.LanguageSupport* p) {
+		initialized = 1;
+	}
+
+	internal static void tk() {
+		ResetInitialized();
+	}
+
+	/// <summary>
+	/// Runs the functions of an exit list, last registered first; begin and end are stored encoded,
+	/// with 4-byte slots as _atexit_helper writes them.
+	/// </summary>
+	internal unsafe static void RunExitList(delegate*<void>* encodedBegin, delegate*<void>* encodedEnd) {
+		if (encodedBegin != null) {
+			delegate*<void>* begin = (delegate*<void>*)DecodePointer(encodedBegin);
+			delegate*<void>* end = (delegate*<void>*)DecodePointer(encodedEnd);
+			while (end > begin) {
+				end = (delegate*<void>*)((nint)end - 4);
+				(*end)();
+			}
+		}
+	}
+
+	internal unsafe static void _app_exit_callback() {
+		RunExitList(__onexitbegin_app_domain, __onexitend_app_domain);
+	}
+
+	internal unsafe static void _exit_callback() {
+		RunExitList(mn, mr);
+	}
+
 	[SecuritySafeCritical]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool ShouldUninitialize() {
@@ -1227,6 +1351,39 @@ internal partial class Module1 {
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	internal unsafe static void __ehvec_dtor(void* ptr, uint size, int count, delegate*<void*, void> destructor) {
 		__ehvec_dtor(ptr, size, (uint)count, destructor);
+	}
+
+	/// <summary>
+	/// Destroys count elements of size bytes each, the last one first.
+	/// </summary>
+	internal unsafe static void __ehvec_dtor(void* ptr, uint size, uint count, delegate*<void*, void> destructor) {
+		while (count > 0u) {
+			count--;
+			destructor((void*)((nint)ptr + (nint)(count * size)));
+		}
+	}
+
+	/// <summary>
+	/// Stores a GCHandle to the lock object in atExitLock.
+	/// </summary>
+	internal unsafe static void tx(object value) {
+		atExitLock = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+	}
+
+	/// <summary>
+	/// The lock object, or null when there is none.
+	/// </summary>
+	internal static object ty() {
+		ValueType handle = GetAtExitLock();
+		return handle == null ? null : ((GCHandle)handle).Target;
+	}
+
+	internal unsafe static void tz() {
+		ValueType handle = GetAtExitLock();
+		if (handle != null) {
+			((GCHandle)handle).Free();
+			atExitLock = null;
+		}
 	}
 
 	[DebuggerStepThrough]

@@ -70,7 +70,7 @@ namespace jp2lib
             // checked throws OverflowException when height times stride exceeds uint.MaxValue;
             // e.g. 100 rows at stride 64 need 6400 bytes.
             uint _total_size = checked(_h * (uint)_line_size);
-            _ptr = Module1.ul(_total_size);
+            _ptr = Module1.NewArray(_total_size);
 
             _dataOfImage = (byte*)_ptr;
             _currentLine = (byte*)_ptr;
@@ -79,7 +79,7 @@ namespace jp2lib
 
         public virtual unsafe void DestroyBuffer()
         {
-            Module1.um(_dataOfImage);
+            Module1.DeleteArray(_dataOfImage);
             _dataOfImage = (byte*)0;
             _currentLine = (byte*)0;
             _currentPixel = (byte*)0;

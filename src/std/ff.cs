@@ -1,0 +1,14 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace std
+{
+    /// <summary>
+    /// A string's allocator paired with its value (std.fn).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Size = 24)]
+    [NativeCppClass]
+    internal struct ff
+    {
+    }
+}

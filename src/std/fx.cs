@@ -1,0 +1,14 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace std
+{
+    /// <summary>
+    /// The pointer-and-deleter pair of an owned component parameter array.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Size = 8)]
+    [NativeCppClass]
+    internal struct fx
+    {
+    }
+}
