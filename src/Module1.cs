@@ -89,7 +89,7 @@ internal partial class Module1 {
 	[DllImport("libc", EntryPoint = "malloc")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void* NewArray(uint size);
+	internal unsafe static extern void* NewArray(nuint size);
 
 	[DllImport("libc", EntryPoint = "free")]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -179,7 +179,7 @@ internal partial class Module1 {
 	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern uint fread(void* buffer, uint elementSize, uint count, _iobuf* file);
+	internal unsafe static extern nuint fread(void* buffer, nuint elementSize, nuint count, _iobuf* file);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("winstubs", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -189,7 +189,7 @@ internal partial class Module1 {
 	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	internal unsafe static extern void* opj_image_data_alloc(uint size);
+	internal unsafe static extern void* opj_image_data_alloc(nuint size);
 
 	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
@@ -255,6 +255,64 @@ internal partial class Module1 {
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void opj_stream_destroy(void** stream);
+
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern void opj_stream_set_read_function(void** stream, IntPtr readFunction);
+
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern void opj_stream_set_write_function(void** stream, IntPtr writeFunction);
+
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern void opj_stream_set_skip_function(void** stream, IntPtr skipFunction);
+
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern void opj_stream_set_seek_function(void** stream, IntPtr seekFunction);
+
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern void opj_stream_set_user_data(void** stream, void* userData, IntPtr freeUserDataFunction);
+
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern int opj_set_error_handler(void** codec, IntPtr handler, void* clientData);
+
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern int opj_set_warning_handler(void** codec, IntPtr handler, void* clientData);
+
+	[DllImport("libopenjp2.so.7", CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern int opj_set_info_handler(void** codec, IntPtr handler, void* clientData);
+
+	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+	internal unsafe delegate nuint StreamTransfer(void* pBuffer, nuint nbBytes, void* pUserData);
+
+	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+	internal unsafe delegate long StreamSkip(long nbBytes, void* pUserData);
+
+	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+	internal unsafe delegate int StreamSeek(long nbBytes, void* pUserData);
+
+	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+	internal unsafe delegate void MessageHandler(sbyte* msg, void* clientData);
+
+	// The codec calls the callbacks through pointers made from these delegates with
+	// Marshal.GetFunctionPointerForDelegate; being static, they stay alive as long as the module.
+	internal unsafe static readonly StreamTransfer ReadFromStreamCallback = ReadFromStream;
+
+	internal unsafe static readonly StreamTransfer WriteToStreamCallback = WriteToStream;
+
+	internal unsafe static readonly StreamSkip SkipStreamCallback = SkipStream;
+
+	internal unsafe static readonly StreamSeek SeekStreamCallback = SeekStream;
+
+	internal unsafe static readonly MessageHandler CollectMessageCallback = CollectMessage;
+
+	internal unsafe static readonly MessageHandler IgnoreMessageCallback = IgnoreMessage;
 
 	[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
@@ -338,21 +396,21 @@ internal partial class Module1 {
 	/// it frees nothing.
 	/// </summary>
 	internal unsafe static sbyte* ReleaseBuffer(msclr.interop.details.az* p) {
-		int buffer = *(int*)p;
-		*(int*)p = 0;
+		nint buffer = *(nint*)p;
+		*(nint*)p = 0;
 		return (sbyte*)buffer;
 	}
 
 	internal unsafe static sbyte* GetBuffer(msclr.interop.details.az* p) {
-		return (sbyte*)*(int*)p;
+		return (sbyte*)*(nint*)p;
 	}
 
 	internal unsafe static void FreeBuffer(msclr.interop.details.az* p) {
-		DeleteArray((void*)*(int*)p);
+		DeleteArray((void*)*(nint*)p);
 	}
 
 	internal unsafe static msclr.interop.details.az* AllocateBuffer(msclr.interop.details.az* p, uint _size) {
-		*(int*)p = (int)NewArray(_size);
+		*(nint*)p = (nint)NewArray(_size);
 		return p;
 	}
 
@@ -432,9 +490,9 @@ internal partial class Module1 {
 	/// Codec read callback: the user data points at a GCHandle whose target is the managed Stream.
 	/// Bytes are copied one at a time until nbBytes are read or ReadByte returns -1.
 	/// </summary>
-	internal unsafe static uint ReadFromStream(void* pBuffer, uint nbBytes, void* pUserData) {
+	internal unsafe static nuint ReadFromStream(void* pBuffer, nuint nbBytes, void* pUserData) {
 		Stream stream = (Stream)GCHandle.FromIntPtr(*(IntPtr*)pUserData).Target;
-		uint count = 0u;
+		nuint count = 0u;
 		if (0u < nbBytes) {
 			do {
 				int value = stream.ReadByte();
@@ -445,13 +503,12 @@ internal partial class Module1 {
 				count++;
 			} while (count < nbBytes);
 			// Returns the count on a partial read. If nothing was read, including when nbBytes is
-			// 0, it returns uint.MaxValue, which the codec treats as end of stream (the
-			// (OPJ_SIZE_T)-1 convention).
+			// 0, it returns (OPJ_SIZE_T)-1, which the codec treats as end of stream.
 			if (count != 0u) {
 				return count;
 			}
 		}
-		return uint.MaxValue;
+		return ~(nuint)0u;
 	}
 
 	/// <summary>
@@ -459,8 +516,8 @@ internal partial class Module1 {
 	/// one call, so it always reports nbBytes as written. Any failure comes out as an exception
 	/// from Stream.Write, not as a short count.
 	/// </summary>
-	internal unsafe static uint WriteToStream(void* pBuffer, uint nbBytes, void* pUserData) {
-		uint count = 0u;
+	internal unsafe static nuint WriteToStream(void* pBuffer, nuint nbBytes, void* pUserData) {
+		nuint count = 0u;
 		// With nbBytes of 0 this makes an empty array and writes nothing. A value above
 		// int.MaxValue wraps negative in the cast, and the allocation then throws.
 		byte[] array = new byte[(int)nbBytes];
@@ -498,17 +555,17 @@ internal partial class Module1 {
 	}
 
 	internal unsafe static opj_image_comptparm* GetComponentParameters(std.eb* p) {
-		return (opj_image_comptparm*)*(int*)p;
+		return (opj_image_comptparm*)*(nint*)p;
 	}
 
 	internal unsafe static opj_image_comptparm* GetComponentParametersAt(std.eb* p, uint _Idx) {
 		// Component parameter records are taken to be 36 bytes each. For example, index 2 is at
 		// base + 72.
-		return (opj_image_comptparm*)((int)(_Idx * 36u) + *(int*)p);
+		return (opj_image_comptparm*)((nint)(_Idx * 36u) + *(nint*)p);
 	}
 
 	internal unsafe static void DestroyComponentParameters(std.eb* p) {
-		int parameters = *(int*)p;
+		nint parameters = *(nint*)p;
 		if (parameters != 0) {
 			DeleteArray((void*)parameters);
 		}
@@ -520,23 +577,23 @@ internal partial class Module1 {
 	/// stored.
 	/// </summary>
 	internal unsafe static void ResetImage(std.ec* p, opj_image* _Ptr) {
-		opj_image* previous = (opj_image*)*(int*)p;
-		*(int*)p = (int)_Ptr;
+		opj_image* previous = (opj_image*)*(nint*)p;
+		*(nint*)p = (nint)_Ptr;
 		if (previous != null) {
 			opj_image_destroy(previous);
 		}
 	}
 
 	internal unsafe static opj_image* GetImage(std.ec* p) {
-		return (opj_image*)*(int*)p;
+		return (opj_image*)*(nint*)p;
 	}
 
 	internal unsafe static opj_image* DereferenceImage(std.ec* p) {
-		return (opj_image*)*(int*)p;
+		return (opj_image*)*(nint*)p;
 	}
 
 	internal unsafe static void DestroyImageHolder(std.ec* p) {
-		int image = *(int*)p;
+		nint image = *(nint*)p;
 		if (image != 0) {
 			opj_image_destroy((opj_image*)image);
 		}
@@ -546,19 +603,19 @@ internal partial class Module1 {
 	/// Same order as ResetImage: store the new codec, then destroy the previous one.
 	/// </summary>
 	internal unsafe static void ResetCodec(std.ed* p, void** _Ptr) {
-		void** previous = (void**)*(int*)p;
-		*(int*)p = (int)_Ptr;
+		void** previous = (void**)*(nint*)p;
+		*(nint*)p = (nint)_Ptr;
 		if (previous != null) {
 			opj_destroy_codec(previous);
 		}
 	}
 
 	internal unsafe static void** GetCodec(std.ed* p) {
-		return (void**)*(int*)p;
+		return (void**)*(nint*)p;
 	}
 
 	internal unsafe static void DestroyCodecHolder(std.ed* p) {
-		int codec = *(int*)p;
+		nint codec = *(nint*)p;
 		if (codec != 0) {
 			opj_destroy_codec((void**)codec);
 		}
@@ -569,8 +626,8 @@ internal partial class Module1 {
 	/// then a no-op.
 	/// </summary>
 	internal unsafe static std.ed* AssignNullCodec(std.ed* p, void* nullValue) {
-		void** previous = (void**)*(int*)p;
-		*(int*)p = 0;
+		void** previous = (void**)*(nint*)p;
+		*(nint*)p = 0;
 		if (previous != null) {
 			opj_destroy_codec(previous);
 		}
@@ -578,11 +635,11 @@ internal partial class Module1 {
 	}
 
 	internal unsafe static void** GetStream(std.ee* p) {
-		return (void**)*(int*)p;
+		return (void**)*(nint*)p;
 	}
 
 	internal unsafe static void DestroyStreamHolder(std.ee* p) {
-		int stream = *(int*)p;
+		nint stream = *(nint*)p;
 		if (stream != 0) {
 			opj_stream_destroy((void**)stream);
 		}
@@ -622,7 +679,7 @@ internal partial class Module1 {
 	}
 
 	internal unsafe static void FreeComponentParameters(std.eb* p) {
-		int parameters = *(int*)p;
+		nint parameters = *(nint*)p;
 		if (parameters != 0) {
 			DeleteArray((void*)parameters);
 		}
@@ -889,32 +946,32 @@ internal partial class Module1 {
 	}
 
 	internal unsafe static std.ee* SetStream(std.ee* p, void** _Ptr) {
-		*(int*)p = (int)_Ptr;
+		*(nint*)p = (nint)_Ptr;
 		return p;
 	}
 
 	internal unsafe static std.ed* InitializeCodecHolder(std.ed* p) {
-		*(int*)p = 0;
+		*(nint*)p = 0;
 		return p;
 	}
 
 	internal unsafe static std.ec* InitializeImageHolder(std.ec* p) {
-		*(int*)p = 0;
+		*(nint*)p = 0;
 		return p;
 	}
 
 	internal unsafe static std.eb* InitializeComponentParameters(std.eb* p, opj_image_comptparm* _Ptr) {
-		*(int*)p = (int)_Ptr;
+		*(nint*)p = (nint)_Ptr;
 		return p;
 	}
 
 	internal unsafe static std.ec* InitializeImageHolder(std.ec* p, opj_image* _Ptr) {
-		*(int*)p = (int)_Ptr;
+		*(nint*)p = (nint)_Ptr;
 		return p;
 	}
 
 	internal unsafe static std.ed* InitializeCodecHolder(std.ed* p, void** _Ptr) {
-		*(int*)p = (int)_Ptr;
+		*(nint*)p = (nint)_Ptr;
 		return p;
 	}
 

@@ -30,6 +30,16 @@ namespace jp2lib
             _currentPixel = (byte*)0;
         }
 
+        /// <summary>
+        /// Hands the strategy the decoded image; its size is that of component 0.
+        /// </summary>
+        internal unsafe void SetImage(opj_image* img)
+        {
+            _img = img;
+            _w = img->comps[0].w;
+            _h = img->comps[0].h;
+        }
+
         public virtual void SetPixelFormat([MarshalAs(UnmanagedType.U1)] bool is32bitARGB) { }
 
         /// <summary>

@@ -8,6 +8,16 @@ namespace msclr.interop
         internal readonly LinkedList<object> _clean_up_list = new LinkedList<object>();
 
         /// <summary>
+        /// Converts the string to native multibyte text that this context frees on Dispose.
+        /// </summary>
+        public unsafe sbyte* marshal_as(string _from_object)
+        {
+            sbyte* _ret;
+            _clean_up_list.AddLast(new NativeMemoryHandle(&_ret, _from_object));
+            return _ret;
+        }
+
+        /// <summary>
         /// Disposes entries in insertion order; entries that are not IDisposable are skipped, and
         /// an empty list does nothing.
         /// </summary>
