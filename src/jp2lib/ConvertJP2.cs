@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.IO;
@@ -72,6 +73,100 @@ namespace jp2lib
             {
                 Module1.DestroyStreamHolder(&streamHolder);
                 streamHandle.Free();
+            }
+        }
+
+        /// <summary>
+        /// Writes the image to the stream as a lossless JP2 file: a Format8bppIndexed image as one gray
+        /// component of its palette indices, any other image as three 8-bit sRGB components.
+        /// </summary>
+        public static unsafe void ToStream(Bitmap image, Stream stream)
+        {
+            bool isGray = image.PixelFormat == PixelFormat.Format8bppIndexed;
+            uint numcomps = isGray ? 1u : 3u;
+            uint width = (uint)image.Width;
+            uint height = (uint)image.Height;
+            c.ExceptionMessagesHolder messages = new c.ExceptionMessagesHolder();
+            GCHandle messagesHandle = GCHandle.Alloc(messages);
+            IntPtr messagesPointer = GCHandle.ToIntPtr(messagesHandle);
+            GCHandle streamHandle = GCHandle.Alloc(stream);
+            IntPtr streamPointer = GCHandle.ToIntPtr(streamHandle);
+            std.eb parametersHolder;
+            std.ec imageHolder;
+            std.ed codecHolder;
+            std.ee streamHolder;
+            Module1.InitializeComponentParameters(&parametersHolder, (opj_image_comptparm*)Module1.NewArray(numcomps * (uint)sizeof(opj_image_comptparm)));
+            Module1.InitializeImageHolder(&imageHolder);
+            Module1.InitializeCodecHolder(&codecHolder, Module1.opj_create_compress(CODEC_FORMAT.OPJ_CODEC_JP2));
+            Module1.SetStream(&streamHolder, Module1.opj_stream_default_create(0));
+            try
+            {
+                for (uint c = 0; c < numcomps; c++)
+                {
+                    *Module1.GetComponentParametersAt(&parametersHolder, c) = new opj_image_comptparm { dx = 1u, dy = 1u, w = width, h = height, prec = 8u };
+                }
+                Module1.ResetImage(&imageHolder, Module1.opj_image_create(numcomps, Module1.GetComponentParameters(&parametersHolder), isGray ? COLOR_SPACE.OPJ_CLRSPC_GRAY : COLOR_SPACE.OPJ_CLRSPC_SRGB));
+                opj_image* img = Module1.GetImage(&imageHolder);
+                img->x1 = width;
+                img->y1 = height;
+                BitmapData bits = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadOnly, isGray ? PixelFormat.Format8bppIndexed : PixelFormat.Format32bppArgb);
+                try
+                {
+                    for (uint y = 0; y < height; y++)
+                    {
+                        byte* row = (byte*)bits.Scan0 + (long)y * bits.Stride;
+                        for (uint x = 0; x < width; x++)
+                        {
+                            // Gray takes the index; BGRA bytes give R, G and B as components 0 to 2.
+                            for (uint c = 0; c < numcomps; c++)
+                            {
+                                img->comps[c].data[y * width + x] = isGray ? row[x] : row[4u * x + 2u - c];
+                            }
+                        }
+                    }
+                }
+                finally
+                {
+                    image.UnlockBits(bits);
+                }
+
+                void** codec = Module1.GetCodec(&codecHolder);
+                SetMessageHandlers(codec, &messagesPointer);
+                opj_cparameters parameters;
+                Module1.opj_set_default_encoder_parameters(&parameters);
+                parameters.tcp_numlayers = 1;
+                parameters.tcp_rates[0] = 0f;
+                parameters.cp_disto_alloc = 1;
+                if (Module1.opj_setup_encoder(codec, &parameters, img) == 0)
+                {
+                    ThrowFailure(messages, "opj_setup_encoder");
+                }
+                void** codecStream = Module1.GetStream(&streamHolder);
+                Module1.opj_stream_set_write_function(codecStream, Marshal.GetFunctionPointerForDelegate(Module1.WriteToStreamCallback));
+                Module1.opj_stream_set_skip_function(codecStream, Marshal.GetFunctionPointerForDelegate(Module1.SkipStreamCallback));
+                Module1.opj_stream_set_seek_function(codecStream, Marshal.GetFunctionPointerForDelegate(Module1.SeekStreamCallback));
+                Module1.opj_stream_set_user_data(codecStream, &streamPointer, IntPtr.Zero);
+                if (Module1.opj_start_compress(codec, img, codecStream) == 0)
+                {
+                    ThrowFailure(messages, "opj_start_compress");
+                }
+                if (Module1.opj_encode(codec, codecStream) == 0)
+                {
+                    ThrowFailure(messages, "opj_encode");
+                }
+                if (Module1.opj_end_compress(codec, codecStream) == 0)
+                {
+                    ThrowFailure(messages, "opj_end_compress");
+                }
+            }
+            finally
+            {
+                Module1.DestroyStreamHolder(&streamHolder);
+                Module1.DestroyCodecHolder(&codecHolder);
+                Module1.DestroyImageHolder(&imageHolder);
+                Module1.DestroyComponentParameters(&parametersHolder);
+                streamHandle.Free();
+                messagesHandle.Free();
             }
         }
 
