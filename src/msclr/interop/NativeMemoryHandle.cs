@@ -27,6 +27,7 @@ namespace msclr.interop
             _ptr = Module1.ReleaseBuffer(&_buffer);
             *_to_object = _ptr;
         }
+
         private unsafe void Release()
         {
             Module1.DeleteArray(_ptr);

@@ -4,7 +4,8 @@ using System.Runtime.InteropServices;
 namespace msclr.interop.details
 {
     /// <summary>
-    /// A char buffer owned through its pointer in the first word: AllocateBuffer, GetBuffer, ReleaseBuffer and FreeBuffer in Module1.
+    /// A char buffer owned through its pointer in the first word: AllocateBuffer, GetBuffer,
+    /// ReleaseBuffer and FreeBuffer in Module1.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
