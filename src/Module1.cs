@@ -1172,14 +1172,14 @@ internal partial class Module1 {
 
 	/// <summary>
 	/// Runs the functions of an exit list, last registered first; begin and end are stored encoded,
-	/// with 4-byte slots as _atexit_helper writes them.
+	/// with one pointer a slot as _atexit_helper writes them.
 	/// </summary>
 	internal unsafe static void RunExitList(delegate*<void>* encodedBegin, delegate*<void>* encodedEnd) {
 		if (encodedBegin != null) {
 			delegate*<void>* begin = (delegate*<void>*)DecodePointer(encodedBegin);
 			delegate*<void>* end = (delegate*<void>*)DecodePointer(encodedEnd);
 			while (end > begin) {
-				end = (delegate*<void>*)((nint)end - 4);
+				end = (delegate*<void>*)((nint)end - sizeof(void*));
 				(*end)();
 			}
 		}
@@ -1565,15 +1565,15 @@ internal partial class Module1 {
 				delegate*<void>* begin = (delegate*<void>*)DecodePointer(*__ponexitbegin_e);
 				delegate*<void>* end = (delegate*<void>*)DecodePointer(*__ponexitend_e);
 				int usedBytes = (int)((nint)end - (nint)begin);
-				// Grows the list when it is full. Here usedBytes >> 2 is the number of stored
-				// entries, since each slot is 4 bytes. A list size of 0 wraps around here, so
-				// growth is then always attempted.
-				if (*__pexit_list_size - 1u < (uint)usedBytes >> 2) {
+				// Grows the list when it is full. Here usedBytes / sizeof(void*) is the number of
+				// stored entries, since each slot holds one pointer. A list size of 0 wraps around
+				// here, so growth is then always attempted.
+				if (*__pexit_list_size - 1u < (uint)(usedBytes / sizeof(void*))) {
 					try {
-						uint listBytes = *__pexit_list_size * 4u;
-						// The first attempt doubles the list, capped at 512 slots (2048 bytes).
+						uint listBytes = *__pexit_list_size * (uint)sizeof(void*);
+						// The first attempt doubles the list, capped at 512 slots.
 						// For example, 32 slots become 64, and 1000 slots become 1512.
-						uint growBytes = listBytes < 2048u ? listBytes : 2048u;
+						uint growBytes = listBytes < 512u * (uint)sizeof(void*) ? listBytes : 512u * (uint)sizeof(void*);
 						IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(listBytes + growBytes)));
 						end = (delegate*<void>*)((nint)block.ToPointer() + usedBytes);
 						begin = (delegate*<void>*)block.ToPointer();
@@ -1581,17 +1581,16 @@ internal partial class Module1 {
 						*__pexit_list_size = listSize + (512u < listSize ? 512u : listSize);
 					}
 					catch (OutOfMemoryException) {
-						// The fallback when doubling fails: it adds just 4 slots (16 bytes), but
-						// the size passed is only the current bytes plus 8. The end pointer is
-						// rebased onto the moved block.
-						IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4u + 8u)));
+						// The fallback when doubling fails: it adds just 4 slots. The end pointer
+						// is rebased onto the moved block.
+						IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)((*__pexit_list_size + 4u) * (uint)sizeof(void*))));
 						end = (delegate*<void>*)((nint)block.ToPointer() - (nint)begin + (nint)end);
 						begin = (delegate*<void>*)block.ToPointer();
 						*__pexit_list_size = *__pexit_list_size + 4u;
 					}
 				}
 				*end = func;
-				end = (delegate*<void>*)((nint)end + 4);
+				end = (delegate*<void>*)((nint)end + sizeof(void*));
 				registered = func;
 				*__ponexitbegin_e = (delegate*<void>*)EncodePointer((void*)begin);
 				*__ponexitend_e = (delegate*<void>*)EncodePointer((void*)end);
@@ -1611,7 +1610,7 @@ internal partial class Module1 {
 	}
 
 	/// <summary>
-	/// Starts the list with 128 bytes, which is 32 four-byte slots; begin and end are equal while
+	/// Starts the list with 32 pointer-sized slots; begin and end are equal while
 	/// it is empty. Succeeds only if the lock exists.
 	/// </summary>
 	[DebuggerStepThrough]
@@ -1619,7 +1618,7 @@ internal partial class Module1 {
 	internal unsafe static int _initatexit_m() {
 		int result = 0;
 		if (InitializeAtExitLock()) {
-			IntPtr block = Marshal.AllocHGlobal(128);
+			IntPtr block = Marshal.AllocHGlobal(32 * sizeof(void*));
 			mn = (delegate*<void>*)EncodePointer(block.ToPointer());
 			mr = mn;
 			mo = 32u;
@@ -1632,7 +1631,7 @@ internal partial class Module1 {
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain() {
 		if (InitializeAtExitLock()) {
-			IntPtr block = Marshal.AllocHGlobal(128);
+			IntPtr block = Marshal.AllocHGlobal(32 * sizeof(void*));
 			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(block.ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32u;

@@ -79,8 +79,10 @@ namespace jp2lib
             // This bitmap reads pixels straight from _dataOfImage, so that buffer must stay valid
             // until the save completes.
             using (Bitmap tmpBitmap = new System.Drawing.Bitmap((int)this._w, (int)this._h, this._stride, this._imagePixelFormat, scan0))
-            using (System.IO.MemoryStream currentMStrm = new System.IO.MemoryStream())
             {
+                // GDI+ reads from the stream of _finalBitmap for the bitmap's whole lifetime, so
+                // the stream stays open.
+                System.IO.MemoryStream currentMStrm = new System.IO.MemoryStream();
                 tmpBitmap.Save(currentMStrm, System.Drawing.Imaging.ImageFormat.Bmp);
                 currentMStrm.Seek(0L, System.IO.SeekOrigin.Begin);
                 this._finalBitmap = new System.Drawing.Bitmap(currentMStrm);
