@@ -519,7 +519,7 @@ internal partial class Module1 {
 	internal unsafe static nuint WriteToStream(void* pBuffer, nuint nbBytes, void* pUserData) {
 		nuint count = 0u;
 		// With nbBytes of 0 this makes an empty array and writes nothing. A value above
-		// int.MaxValue wraps negative in the cast, and the allocation then throws.
+		// int.MaxValue does not survive the cast, and the allocation or the copy then throws.
 		byte[] array = new byte[(int)nbBytes];
 		if (0u < nbBytes) {
 			do {
