@@ -54,25 +54,25 @@ internal partial class Module1 {
 
 	internal static uint __scrt_native_dllmain_reason;
 
-	internal static bool lu;
+	internal static bool stateFlag;
 
 	// Set while the process exit callbacks are still to run.
-	internal static bool lw;
+	internal static bool exitCallbacksPending;
 
 	// Set while this module owns the native start-up state.
-	internal static bool ma;
+	internal static bool ownsNativeStartup;
 
-	internal static bool md;
+	internal static bool nativeExitPending;
 
 	// How many domains have this module initialized.
-	internal static int lx;
+	internal static int domainCount;
 
 	// Begin, end and size in slots of the module's exit list, like those of the domain's list.
-	internal unsafe static delegate*<void>* mn;
+	internal unsafe static delegate*<void>* __onexitbegin_m;
 
-	internal unsafe static delegate*<void>* mr;
+	internal unsafe static delegate*<void>* __onexitend_m;
 
-	internal static uint mo;
+	internal static uint __exit_list_size_m;
 
 	[DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
 	[SecurityCritical]
@@ -825,7 +825,7 @@ internal partial class Module1 {
 			} while (*end != 0);
 		}
 		int length = (int)((nint)end - (nint)_Ptr);
-		return qh(p, _Ptr, (uint)length);
+		return AssignString(p, _Ptr, (uint)length);
 	}
 
 	/// <summary>
@@ -833,7 +833,7 @@ internal partial class Module1 {
 	/// while they fit its capacity (offset 20); a longer text gets a new heap buffer of _Count + 1
 	/// bytes, whose pointer goes in the first word.
 	/// </summary>
-	internal unsafe static std.cy* qh(std.cy* p, sbyte* _Ptr, uint _Count) {
+	internal unsafe static std.cy* AssignString(std.cy* p, sbyte* _Ptr, uint _Count) {
 		sbyte* data = StringData(p);
 		if (_Count > (uint)*(int*)((nint)p + 20)) {
 			data = (sbyte*)NewArray(_Count + 1u);
@@ -1149,24 +1149,24 @@ internal partial class Module1 {
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool sp() {
+	internal static bool IsDefaultDomain() {
 		return AppDomain.CurrentDomain.IsDefaultAppDomain();
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool sq() {
+	internal static bool IsNotDefaultDomain() {
 		return !AppDomain.CurrentDomain.IsDefaultAppDomain();
 	}
 
-	internal static void st() {
+	internal static void SetDefaultDomainFlag() {
 		defaultDomainFlag = true;
 	}
 
-	internal unsafe static void th(b.LanguageSupport* p) {
+	internal unsafe static void SetInitialized(b.LanguageSupport* p) {
 		initialized = 1;
 	}
 
-	internal static void tk() {
+	internal static void FinalCleanup() {
 		ResetInitialized();
 	}
 
@@ -1190,14 +1190,14 @@ internal partial class Module1 {
 	}
 
 	internal unsafe static void _exit_callback() {
-		RunExitList(mn, mr);
+		RunExitList(__onexitbegin_m, __onexitend_m);
 	}
 
 	[SecuritySafeCritical]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool ShouldUninitialize() {
 		int result;
-		if ((sp() && !lw) || (sq() && !md && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)) {
+		if ((IsDefaultDomain() && !exitCallbacksPending) || (IsNotDefaultDomain() && !nativeExitPending && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)) {
 			result = 1;
 		}
 		else {
@@ -1208,7 +1208,7 @@ internal partial class Module1 {
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool ReadStateFlag() {
-		return lu;
+		return stateFlag;
 	}
 
 	internal static void ResetInitialized() {
@@ -1242,7 +1242,7 @@ internal partial class Module1 {
 	[SecuritySafeCritical]
 	internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* p) {
 		SetErrorMessage((il*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		st();
+		SetDefaultDomainFlag();
 	}
 
 	[DebuggerStepThrough]
@@ -1264,30 +1264,30 @@ internal partial class Module1 {
 	[SecurityCritical]
 	internal unsafe static int ProcessExitCallback(void* cookie) {
 		_exit_callback();
-		lw = false;
-		if (ma) {
+		exitCallbacksPending = false;
+		if (ownsNativeStartup) {
 			_cexit();
 			__scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-			ma = false;
+			ownsNativeStartup = false;
 		}
-		md = false;
+		nativeExitPending = false;
 		return 0;
 	}
 
 	/// <summary>
 	/// Module unload handler. It runs the app exit callbacks at most once per domain, because
 	/// Interlocked.Exchange lets only the first caller through. Only the caller that drops the
-	/// count in lx to zero goes on to the final cleanup.
+	/// count in domainCount to zero goes on to the final cleanup.
 	/// </summary>
 	[SecurityCritical]
 	[PrePrepareMethod]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	internal static void UninitializeDomain(object sender, EventArgs e) {
 		if (initialized != 0 && Interlocked.Exchange(ref unloadStarted, 1) == 0) {
-			bool lastReference = Interlocked.Decrement(ref lx) == 0;
+			bool lastReference = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallback();
 			if (lastReference) {
-				tk();
+				FinalCleanup();
 			}
 		}
 	}
@@ -1301,10 +1301,10 @@ internal partial class Module1 {
 	[DebuggerStepThrough]
 	internal unsafe static void UninitializeAfterFailure(b.LanguageSupport* p, Exception innerException) {
 		try {
-			bool lastReference = Interlocked.Decrement(ref lx) == 0;
+			bool lastReference = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallback();
 			if (lastReference) {
-				tk();
+				FinalCleanup();
 			}
 		}
 		catch (Exception ex) {
@@ -1327,7 +1327,7 @@ internal partial class Module1 {
 	}
 
 	/// <summary>
-	/// The increment of lx sits in a finally block of a constrained region, so it cannot be cut off
+	/// The increment of domainCount sits in a finally block of a constrained region, so it cannot be cut off
 	/// by a thread abort. incremented then tells the catch blocks whether the count must be rolled
 	/// back through UninitializeAfterFailure.
 	/// </summary>
@@ -1345,10 +1345,10 @@ internal partial class Module1 {
 			try {
 			}
 			finally {
-				Interlocked.Increment(ref lx);
+				Interlocked.Increment(ref domainCount);
 				incremented = true;
 			}
-			th(p);
+			SetInitialized(p);
 		}
 		catch (Exception ex) {
 			if (incremented) {
@@ -1423,19 +1423,19 @@ internal partial class Module1 {
 	/// <summary>
 	/// Stores a GCHandle to the lock object in atExitLock.
 	/// </summary>
-	internal unsafe static void tx(object value) {
+	internal unsafe static void AllocateAtExitLockHandle(object value) {
 		atExitLock = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
 	/// <summary>
 	/// The lock object, or null when there is none.
 	/// </summary>
-	internal static object ty() {
+	internal static object GetAtExitLockObject() {
 		ValueType handle = GetAtExitLock();
 		return handle == null ? null : ((GCHandle)handle).Target;
 	}
 
-	internal unsafe static void tz() {
+	internal unsafe static void FreeAtExitLockHandle() {
 		ValueType handle = GetAtExitLock();
 		if (handle != null) {
 			((GCHandle)handle).Free();
@@ -1457,7 +1457,7 @@ internal partial class Module1 {
 	[SecurityCritical]
 	internal unsafe static void SetAtExitLock(object value) {
 		atExitLock = null;
-		tx(value);
+		AllocateAtExitLockHandle(value);
 	}
 
 	[DebuggerStepThrough]
@@ -1465,7 +1465,7 @@ internal partial class Module1 {
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsAtExitLockInitialized() {
 		int initializedLock;
-		if (ty() == null) {
+		if (GetAtExitLockObject() == null) {
 			initializedLock = 0;
 		}
 		else {
@@ -1493,20 +1493,20 @@ internal partial class Module1 {
 	internal static void RemoveAtExitLockReference() {
 		atExitLockRefCount = atExitLockRefCount - 1;
 		if (atExitLockRefCount == 0) {
-			tz();
+			FreeAtExitLockHandle();
 		}
 	}
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
 	internal static void EnterAtExitLock() {
-		Monitor.Enter(ty());
+		Monitor.Enter(GetAtExitLockObject());
 	}
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
 	internal static void ExitAtExitLock() {
-		Monitor.Exit(ty());
+		Monitor.Exit(GetAtExitLockObject());
 	}
 
 	[DebuggerStepThrough]
@@ -1619,9 +1619,9 @@ internal partial class Module1 {
 		int result = 0;
 		if (InitializeAtExitLock()) {
 			IntPtr block = Marshal.AllocHGlobal(32 * sizeof(void*));
-			mn = (delegate*<void>*)EncodePointer(block.ToPointer());
-			mr = mn;
-			mo = 32u;
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(block.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size_m = 32u;
 			result = 1;
 		}
 		return result;
