@@ -395,21 +395,21 @@ internal partial class Module1 {
 	/// Hands ownership of the buffer to the caller and clears the holder, so a later FreeBuffer on
 	/// it frees nothing.
 	/// </summary>
-	internal unsafe static sbyte* ReleaseBuffer(msclr.interop.details.az* p) {
+	internal unsafe static sbyte* ReleaseBuffer(msclr.interop.details.char_buffer* p) {
 		nint buffer = *(nint*)p;
 		*(nint*)p = 0;
 		return (sbyte*)buffer;
 	}
 
-	internal unsafe static sbyte* GetBuffer(msclr.interop.details.az* p) {
+	internal unsafe static sbyte* GetBuffer(msclr.interop.details.char_buffer* p) {
 		return (sbyte*)*(nint*)p;
 	}
 
-	internal unsafe static void FreeBuffer(msclr.interop.details.az* p) {
+	internal unsafe static void FreeBuffer(msclr.interop.details.char_buffer* p) {
 		DeleteArray((void*)*(nint*)p);
 	}
 
-	internal unsafe static msclr.interop.details.az* AllocateBuffer(msclr.interop.details.az* p, uint _size) {
+	internal unsafe static msclr.interop.details.char_buffer* AllocateBuffer(msclr.interop.details.char_buffer* p, uint _size) {
 		*(nint*)p = (nint)NewArray(_size);
 		return p;
 	}
@@ -1241,14 +1241,14 @@ internal partial class Module1 {
 
 	[SecuritySafeCritical]
 	internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* p) {
-		SetErrorMessage((il*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		SetErrorMessage((gcroot*)p, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		SetDefaultDomainFlag();
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
 	internal unsafe static void RegisterForUnload(b.LanguageSupport* p) {
-		SetErrorMessage((il*)p, "The C++ module failed to load during registration for the unload events.\n");
+		SetErrorMessage((gcroot*)p, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(new EventHandler(UninitializeDomain));
 	}
 
@@ -1317,13 +1317,13 @@ internal partial class Module1 {
 
 	[SecurityCritical]
 	internal unsafe static b.LanguageSupport* AcquireErrorMessage(b.LanguageSupport* p) {
-		AllocateErrorMessageHandle((il*)p);
+		AllocateErrorMessageHandle((gcroot*)p);
 		return p;
 	}
 
 	[SecurityCritical]
 	internal unsafe static void ReleaseErrorMessage(b.LanguageSupport* p) {
-		FreeErrorMessageHandle((il*)p);
+		FreeErrorMessageHandle((gcroot*)p);
 	}
 
 	/// <summary>
@@ -1340,7 +1340,7 @@ internal partial class Module1 {
 		try {
 			// The error message is set before each stage, so a failure reports the stage that was
 			// running.
-			SetErrorMessage((il*)p, "The C++ module failed to load.\n");
+			SetErrorMessage((gcroot*)p, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try {
 			}
@@ -1354,13 +1354,13 @@ internal partial class Module1 {
 			if (incremented) {
 				UninitializeAfterFailure(p, ex);
 			}
-			ThrowModuleLoadException(GetErrorMessage((il*)p), ex);
+			ThrowModuleLoadException(GetErrorMessage((gcroot*)p), ex);
 		}
 		catch {
 			if (incremented) {
 				UninitializeAfterFailure(p, null);
 			}
-			ThrowModuleLoadException(GetErrorMessage((il*)p), (Exception)null);
+			ThrowModuleLoadException(GetErrorMessage((gcroot*)p), null);
 		}
 	}
 
@@ -1369,7 +1369,7 @@ internal partial class Module1 {
 	/// allocated before Get or Set is used and freed exactly once.
 	/// </summary>
 	[SecuritySafeCritical]
-	internal unsafe static string GetErrorMessage(il* p) {
+	internal unsafe static string GetErrorMessage(gcroot* p) {
 		IntPtr intPtr = new IntPtr(*(int*)p);
 		GCHandle gCHandle = (GCHandle)intPtr;
 		return (string)gCHandle.Target;
@@ -1377,7 +1377,7 @@ internal partial class Module1 {
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static il* SetErrorMessage(il* p, string value) {
+	internal unsafe static gcroot* SetErrorMessage(gcroot* p, string value) {
 		IntPtr intPtr = new IntPtr(*(int*)p);
 		GCHandle gCHandle = (GCHandle)intPtr;
 		gCHandle.Target = value;
@@ -1389,7 +1389,7 @@ internal partial class Module1 {
 	/// </summary>
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal unsafe static void FreeErrorMessageHandle(il* p) {
+	internal unsafe static void FreeErrorMessageHandle(gcroot* p) {
 		IntPtr intPtr = new IntPtr(*(int*)p);
 		GCHandle gCHandle = (GCHandle)intPtr;
 		gCHandle.Free();
@@ -1398,7 +1398,7 @@ internal partial class Module1 {
 
 	[DebuggerStepThrough]
 	[SecuritySafeCritical]
-	internal unsafe static il* AllocateErrorMessageHandle(il* p) {
+	internal unsafe static gcroot* AllocateErrorMessageHandle(gcroot* p) {
 		IntPtr handle = (IntPtr)GCHandle.Alloc(null);
 		*(int*)p = (int)handle.ToPointer();
 		return p;

@@ -16,7 +16,7 @@ namespace msclr.interop
         /// </summary>
         public unsafe NativeMemoryHandle(sbyte** _to_object, string _from_object)
         {
-            details.az _buffer;
+            details.char_buffer _buffer;
             fixed (char* _wide = _from_object)
             {
                 int _size = Module1.WideCharToMultiByte(0u, 0u, _wide, _from_object.Length, null, 0, null, null);

@@ -9,7 +9,7 @@ namespace msclr.interop.details
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
-    internal struct az
+    internal struct char_buffer
     {
     }
 }

@@ -6,6 +6,6 @@ using System.Runtime.InteropServices;
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
-internal struct il
+internal struct gcroot
 {
 }
