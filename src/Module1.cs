@@ -554,17 +554,17 @@ internal partial class Module1 {
 		return array.Length;
 	}
 
-	internal unsafe static opj_image_comptparm* GetComponentParameters(std.eb* p) {
+	internal unsafe static opj_image_comptparm* GetComponentParameters(std.component_parameters_holder* p) {
 		return (opj_image_comptparm*)*(nint*)p;
 	}
 
-	internal unsafe static opj_image_comptparm* GetComponentParametersAt(std.eb* p, uint _Idx) {
+	internal unsafe static opj_image_comptparm* GetComponentParametersAt(std.component_parameters_holder* p, uint _Idx) {
 		// Component parameter records are taken to be 36 bytes each. For example, index 2 is at
 		// base + 72.
 		return (opj_image_comptparm*)((nint)(_Idx * 36u) + *(nint*)p);
 	}
 
-	internal unsafe static void DestroyComponentParameters(std.eb* p) {
+	internal unsafe static void DestroyComponentParameters(std.component_parameters_holder* p) {
 		nint parameters = *(nint*)p;
 		if (parameters != 0) {
 			DeleteArray((void*)parameters);
@@ -576,7 +576,7 @@ internal partial class Module1 {
 	/// memory. Passing the same pointer that is already held would destroy it while it is still
 	/// stored.
 	/// </summary>
-	internal unsafe static void ResetImage(std.ec* p, opj_image* _Ptr) {
+	internal unsafe static void ResetImage(std.image_holder* p, opj_image* _Ptr) {
 		opj_image* previous = (opj_image*)*(nint*)p;
 		*(nint*)p = (nint)_Ptr;
 		if (previous != null) {
@@ -584,15 +584,15 @@ internal partial class Module1 {
 		}
 	}
 
-	internal unsafe static opj_image* GetImage(std.ec* p) {
+	internal unsafe static opj_image* GetImage(std.image_holder* p) {
 		return (opj_image*)*(nint*)p;
 	}
 
-	internal unsafe static opj_image* DereferenceImage(std.ec* p) {
+	internal unsafe static opj_image* DereferenceImage(std.image_holder* p) {
 		return (opj_image*)*(nint*)p;
 	}
 
-	internal unsafe static void DestroyImageHolder(std.ec* p) {
+	internal unsafe static void DestroyImageHolder(std.image_holder* p) {
 		nint image = *(nint*)p;
 		if (image != 0) {
 			opj_image_destroy((opj_image*)image);
@@ -602,7 +602,7 @@ internal partial class Module1 {
 	/// <summary>
 	/// Same order as ResetImage: store the new codec, then destroy the previous one.
 	/// </summary>
-	internal unsafe static void ResetCodec(std.ed* p, void** _Ptr) {
+	internal unsafe static void ResetCodec(std.codec_holder* p, void** _Ptr) {
 		void** previous = (void**)*(nint*)p;
 		*(nint*)p = (nint)_Ptr;
 		if (previous != null) {
@@ -610,11 +610,11 @@ internal partial class Module1 {
 		}
 	}
 
-	internal unsafe static void** GetCodec(std.ed* p) {
+	internal unsafe static void** GetCodec(std.codec_holder* p) {
 		return (void**)*(nint*)p;
 	}
 
-	internal unsafe static void DestroyCodecHolder(std.ed* p) {
+	internal unsafe static void DestroyCodecHolder(std.codec_holder* p) {
 		nint codec = *(nint*)p;
 		if (codec != 0) {
 			opj_destroy_codec((void**)codec);
@@ -625,7 +625,7 @@ internal partial class Module1 {
 	/// Releases the held codec and leaves the holder empty; destroying an empty holder afterward is
 	/// then a no-op.
 	/// </summary>
-	internal unsafe static std.ed* AssignNullCodec(std.ed* p, void* nullValue) {
+	internal unsafe static std.codec_holder* AssignNullCodec(std.codec_holder* p, void* nullValue) {
 		void** previous = (void**)*(nint*)p;
 		*(nint*)p = 0;
 		if (previous != null) {
@@ -634,11 +634,11 @@ internal partial class Module1 {
 		return p;
 	}
 
-	internal unsafe static void** GetStream(std.ee* p) {
+	internal unsafe static void** GetStream(std.stream_holder* p) {
 		return (void**)*(nint*)p;
 	}
 
-	internal unsafe static void DestroyStreamHolder(std.ee* p) {
+	internal unsafe static void DestroyStreamHolder(std.stream_holder* p) {
 		nint stream = *(nint*)p;
 		if (stream != 0) {
 			opj_stream_destroy((void**)stream);
@@ -650,7 +650,7 @@ internal partial class Module1 {
 	/// inline at p; otherwise the first word holds a heap pointer. The same test appears in
 	/// IsLargeString, StringPointer and StringPointerConst.
 	/// </summary>
-	internal unsafe static sbyte* StringData(std.cy* p) {
+	internal unsafe static sbyte* StringData(std.basic_string* p) {
 		sbyte* result = (sbyte*)p;
 		int isLarge;
 		if (16u > (uint)*(int*)((nint)p + 20)) {
@@ -678,7 +678,7 @@ internal partial class Module1 {
 		return (opj_image_comptparm**)p;
 	}
 
-	internal unsafe static void FreeComponentParameters(std.eb* p) {
+	internal unsafe static void FreeComponentParameters(std.component_parameters_holder* p) {
 		nint parameters = *(nint*)p;
 		if (parameters != 0) {
 			DeleteArray((void*)parameters);
@@ -789,13 +789,13 @@ internal partial class Module1 {
 	/// Empty inline string: length 0 at offset 16, capacity 15 at offset 20, and a terminating zero
 	/// in the first byte. Capacity 15 keeps StringData reading the inline buffer.
 	/// </summary>
-	internal unsafe static void InitializeEmptyString(std.cy* p) {
+	internal unsafe static void InitializeEmptyString(std.basic_string* p) {
 		*(int*)((nint)p + 16) = 0;
 		*(int*)((nint)p + 20) = 15;
 		*(sbyte*)p = 0;
 	}
 
-	internal unsafe static uint StringMaxSize(std.cy* p) {
+	internal unsafe static uint StringMaxSize(std.basic_string* p) {
 		return 2147483647u;
 	}
 
@@ -817,7 +817,7 @@ internal partial class Module1 {
 	/// Measures the NUL-terminated input and passes its length on, so _Ptr must not be null and
 	/// must be terminated.
 	/// </summary>
-	internal unsafe static std.cy* AssignString(std.cy* p, sbyte* _Ptr) {
+	internal unsafe static std.basic_string* AssignString(std.basic_string* p, sbyte* _Ptr) {
 		sbyte* end = _Ptr;
 		if (*_Ptr != 0) {
 			do {
@@ -833,7 +833,7 @@ internal partial class Module1 {
 	/// while they fit its capacity (offset 20); a longer text gets a new heap buffer of _Count + 1
 	/// bytes, whose pointer goes in the first word.
 	/// </summary>
-	internal unsafe static std.cy* AssignString(std.cy* p, sbyte* _Ptr, uint _Count) {
+	internal unsafe static std.basic_string* AssignString(std.basic_string* p, sbyte* _Ptr, uint _Count) {
 		sbyte* data = StringData(p);
 		if (_Count > (uint)*(int*)((nint)p + 20)) {
 			data = (sbyte*)NewArray(_Count + 1u);
@@ -945,32 +945,32 @@ internal partial class Module1 {
 		return result;
 	}
 
-	internal unsafe static std.ee* SetStream(std.ee* p, void** _Ptr) {
+	internal unsafe static std.stream_holder* SetStream(std.stream_holder* p, void** _Ptr) {
 		*(nint*)p = (nint)_Ptr;
 		return p;
 	}
 
-	internal unsafe static std.ed* InitializeCodecHolder(std.ed* p) {
+	internal unsafe static std.codec_holder* InitializeCodecHolder(std.codec_holder* p) {
 		*(nint*)p = 0;
 		return p;
 	}
 
-	internal unsafe static std.ec* InitializeImageHolder(std.ec* p) {
+	internal unsafe static std.image_holder* InitializeImageHolder(std.image_holder* p) {
 		*(nint*)p = 0;
 		return p;
 	}
 
-	internal unsafe static std.eb* InitializeComponentParameters(std.eb* p, opj_image_comptparm* _Ptr) {
+	internal unsafe static std.component_parameters_holder* InitializeComponentParameters(std.component_parameters_holder* p, opj_image_comptparm* _Ptr) {
 		*(nint*)p = (nint)_Ptr;
 		return p;
 	}
 
-	internal unsafe static std.ec* InitializeImageHolder(std.ec* p, opj_image* _Ptr) {
+	internal unsafe static std.image_holder* InitializeImageHolder(std.image_holder* p, opj_image* _Ptr) {
 		*(nint*)p = (nint)_Ptr;
 		return p;
 	}
 
-	internal unsafe static std.ed* InitializeCodecHolder(std.ed* p, void** _Ptr) {
+	internal unsafe static std.codec_holder* InitializeCodecHolder(std.codec_holder* p, void** _Ptr) {
 		*(nint*)p = (nint)_Ptr;
 		return p;
 	}

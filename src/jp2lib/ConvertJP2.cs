@@ -28,7 +28,7 @@ namespace jp2lib
                 Module1.fclose(file);
                 CODEC_FORMAT format = GetCodecFormat(header, (int)headerLength);
 
-                std.ee streamHolder;
+                std.stream_holder streamHolder;
                 Module1.SetStream(&streamHolder, Module1.opj_stream_create_default_file_stream(nativeFileName, 1));
                 try
                 {
@@ -58,7 +58,7 @@ namespace jp2lib
 
             GCHandle streamHandle = GCHandle.Alloc(stream);
             IntPtr streamPointer = GCHandle.ToIntPtr(streamHandle);
-            std.ee streamHolder;
+            std.stream_holder streamHolder;
             Module1.SetStream(&streamHolder, Module1.opj_stream_default_create(1));
             try
             {
@@ -91,10 +91,10 @@ namespace jp2lib
             IntPtr messagesPointer = GCHandle.ToIntPtr(messagesHandle);
             GCHandle streamHandle = GCHandle.Alloc(stream);
             IntPtr streamPointer = GCHandle.ToIntPtr(streamHandle);
-            std.eb parametersHolder;
-            std.ec imageHolder;
-            std.ed codecHolder;
-            std.ee streamHolder;
+            std.component_parameters_holder parametersHolder;
+            std.image_holder imageHolder;
+            std.codec_holder codecHolder;
+            std.stream_holder streamHolder;
             Module1.InitializeComponentParameters(&parametersHolder, (opj_image_comptparm*)Module1.NewArray(numcomps * (uint)sizeof(opj_image_comptparm)));
             Module1.InitializeImageHolder(&imageHolder);
             Module1.InitializeCodecHolder(&codecHolder, Module1.opj_create_compress(CODEC_FORMAT.OPJ_CODEC_JP2));
@@ -230,8 +230,8 @@ namespace jp2lib
             c.ExceptionMessagesHolder messages = new c.ExceptionMessagesHolder();
             GCHandle messagesHandle = GCHandle.Alloc(messages);
             IntPtr messagesPointer = GCHandle.ToIntPtr(messagesHandle);
-            std.ed codecHolder;
-            std.ec imageHolder;
+            std.codec_holder codecHolder;
+            std.image_holder imageHolder;
             Module1.InitializeCodecHolder(&codecHolder, Module1.opj_create_decompress(format));
             Module1.InitializeImageHolder(&imageHolder);
             try

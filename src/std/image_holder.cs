@@ -4,11 +4,11 @@ using System.Runtime.InteropServices;
 namespace std
 {
     /// <summary>
-    /// Owns a codec through its pointer in the first word; freed with opj_destroy_codec.
+    /// Owns an opj_image through its pointer in the first word; freed with opj_image_destroy.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
-    internal struct ed
+    internal struct image_holder
     {
     }
 }

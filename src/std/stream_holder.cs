@@ -4,11 +4,11 @@ using System.Runtime.InteropServices;
 namespace std
 {
     /// <summary>
-    /// Owns an array of opj_image_comptparm through its pointer in the first word.
+    /// Owns a codec stream through its pointer in the first word; freed with opj_stream_destroy.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
-    internal struct eb
+    internal struct stream_holder
     {
     }
 }

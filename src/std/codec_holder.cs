@@ -4,11 +4,11 @@ using System.Runtime.InteropServices;
 namespace std
 {
     /// <summary>
-    /// Owns a codec stream through its pointer in the first word; freed with opj_stream_destroy.
+    /// Owns a codec through its pointer in the first word; freed with opj_destroy_codec.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
-    internal struct ee
+    internal struct codec_holder
     {
     }
 }

@@ -4,11 +4,11 @@ using System.Runtime.InteropServices;
 namespace std
 {
     /// <summary>
-    /// Owns an opj_image through its pointer in the first word; freed with opj_image_destroy.
+    /// Owns an array of opj_image_comptparm through its pointer in the first word.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
-    internal struct ec
+    internal struct component_parameters_holder
     {
     }
 }

@@ -8,7 +8,7 @@ namespace std
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 24)]
     [NativeCppClass]
-    internal struct cy
+    internal struct basic_string
     {
     }
 }
