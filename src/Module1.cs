@@ -665,13 +665,13 @@ internal partial class Module1 {
 		return result;
 	}
 
-	internal unsafe static void OrphanStringPair(std.ff* p) {
+	internal unsafe static void OrphanStringPair(std.string_pair* p) {
 	}
 
-	internal unsafe static void OrphanStringAllocatorPair(std.fj* p) {
+	internal unsafe static void OrphanStringAllocatorPair(std.string_allocator_pair* p) {
 	}
 
-	internal unsafe static void OrphanString(std.fn* p) {
+	internal unsafe static void OrphanString(std._String_val* p) {
 	}
 
 	internal unsafe static opj_image_comptparm** ComponentPairFirst(std.fo* p) {
@@ -717,11 +717,11 @@ internal partial class Module1 {
 		return (c.opj_stream_deleter*)p;
 	}
 
-	internal unsafe static void DestroyStringBuffer(std.fn._Bxty* p) {
+	internal unsafe static void DestroyStringBuffer(std._String_val._Bxty* p) {
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool IsLargeString(std.fn* p) {
+	internal unsafe static bool IsLargeString(std._String_val* p) {
 		int isLarge;
 		if (16u > (uint)*(int*)((nint)p + 20)) {
 			isLarge = 0;
@@ -732,7 +732,7 @@ internal partial class Module1 {
 		return (byte)isLarge != 0;
 	}
 
-	internal unsafe static sbyte* StringPointer(std.fn* p) {
+	internal unsafe static sbyte* StringPointer(std._String_val* p) {
 		sbyte* result = (sbyte*)p;
 		int isLarge;
 		if (16u > (uint)*(int*)((nint)p + 20)) {
@@ -747,7 +747,7 @@ internal partial class Module1 {
 		return result;
 	}
 
-	internal unsafe static sbyte* StringPointerConst(std.fn* p) {
+	internal unsafe static sbyte* StringPointerConst(std._String_val* p) {
 		sbyte* result = (sbyte*)p;
 		int isLarge;
 		if (16u > (uint)*(int*)((nint)p + 20)) {
@@ -762,27 +762,27 @@ internal partial class Module1 {
 		return result;
 	}
 
-	internal unsafe static std.fu* CopyAllocator(std.fu* p, std.fu* _Al) {
+	internal unsafe static std.allocator* CopyAllocator(std.allocator* p, std.allocator* _Al) {
 		return p;
 	}
 
-	internal unsafe static std.fn* StringPairValue(std.ff* p) {
-		return (std.fn*)p;
+	internal unsafe static std._String_val* StringPairValue(std.string_pair* p) {
+		return (std._String_val*)p;
 	}
 
-	internal unsafe static std.fn* StringPairValueConst(std.ff* p) {
-		return (std.fn*)p;
+	internal unsafe static std._String_val* StringPairValueConst(std.string_pair* p) {
+		return (std._String_val*)p;
 	}
 
-	internal unsafe static std.fu* StringPairAllocator(std.ff* p) {
-		return (std.fu*)p;
+	internal unsafe static std.allocator* StringPairAllocator(std.string_pair* p) {
+		return (std.allocator*)p;
 	}
 
-	internal unsafe static std.fu* StringPairAllocatorConst(std.ff* p) {
-		return (std.fu*)p;
+	internal unsafe static std.allocator* StringPairAllocatorConst(std.string_pair* p) {
+		return (std.allocator*)p;
 	}
 
-	internal unsafe static void DestroyStringPair(std.ff* p) {
+	internal unsafe static void DestroyStringPair(std.string_pair* p) {
 	}
 
 	/// <summary>
@@ -853,7 +853,7 @@ internal partial class Module1 {
 	/// Same three size tiers as AllocateBlock. Memory obtained here must be released by code that
 	/// knows about the aligned header.
 	/// </summary>
-	internal unsafe static sbyte* AllocateChars(std.fu* p, uint _Count) {
+	internal unsafe static sbyte* AllocateChars(std.allocator* p, uint _Count) {
 		void* block;
 		if (_Count >= 4096u) {
 			block = AllocateAligned(_Count);
@@ -907,23 +907,23 @@ internal partial class Module1 {
 		return (c.opj_stream_deleter*)p;
 	}
 
-	internal unsafe static std.fn* StringAllocatorPairValue(std.fj* p) {
-		return (std.fn*)p;
+	internal unsafe static std._String_val* StringAllocatorPairValue(std.string_allocator_pair* p) {
+		return (std._String_val*)p;
 	}
 
-	internal unsafe static std.fn* StringAllocatorPairValueConst(std.fj* p) {
-		return (std.fn*)p;
+	internal unsafe static std._String_val* StringAllocatorPairValueConst(std.string_allocator_pair* p) {
+		return (std._String_val*)p;
 	}
 
-	internal unsafe static std.fu* StringAllocatorPairAllocator(std.fj* p) {
-		return (std.fu*)p;
+	internal unsafe static std.allocator* StringAllocatorPairAllocator(std.string_allocator_pair* p) {
+		return (std.allocator*)p;
 	}
 
-	internal unsafe static std.fu* StringAllocatorPairAllocatorConst(std.fj* p) {
-		return (std.fu*)p;
+	internal unsafe static std.allocator* StringAllocatorPairAllocatorConst(std.string_allocator_pair* p) {
+		return (std.allocator*)p;
 	}
 
-	internal unsafe static uint AllocatorMaxSize(std.fu* allocator) {
+	internal unsafe static uint AllocatorMaxSize(std.allocator* allocator) {
 		return uint.MaxValue;
 	}
 
@@ -987,10 +987,10 @@ internal partial class Module1 {
 		return _Val;
 	}
 
-	internal unsafe static void DestroyPointer(std.fu* allocator, sbyte** _Ptr) {
+	internal unsafe static void DestroyPointer(std.allocator* allocator, sbyte** _Ptr) {
 	}
 
-	internal unsafe static void ConstructPointer(std.fu* allocator, sbyte** _Ptr, sbyte** p) {
+	internal unsafe static void ConstructPointer(std.allocator* allocator, sbyte** _Ptr, sbyte** p) {
 		*(int*)_Ptr = *(int*)p;
 	}
 
@@ -1004,11 +1004,11 @@ internal partial class Module1 {
 		return null;
 	}
 
-	internal unsafe static std.fu* SelectAllocator(std.fu* p) {
+	internal unsafe static std.allocator* SelectAllocator(std.allocator* p) {
 		return p;
 	}
 
-	internal unsafe static std.fn._Bxty* StringBufferAddress(std.fn._Bxty* p) {
+	internal unsafe static std._String_val._Bxty* StringBufferAddress(std._String_val._Bxty* p) {
 		return p;
 	}
 
@@ -1032,7 +1032,7 @@ internal partial class Module1 {
 		return p;
 	}
 
-	internal unsafe static std.fu* ForwardAllocator(std.fu* _Arg) {
+	internal unsafe static std.allocator* ForwardAllocator(std.allocator* _Arg) {
 		return _Arg;
 	}
 

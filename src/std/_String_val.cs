@@ -8,7 +8,7 @@ namespace std
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 24)]
     [NativeCppClass]
-    internal struct fn
+    internal struct _String_val
     {
         /// <summary>
         /// 16 bytes: the characters inline, or a heap pointer in the first word.

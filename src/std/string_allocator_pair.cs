@@ -4,11 +4,11 @@ using System.Runtime.InteropServices;
 namespace std
 {
     /// <summary>
-    /// A string's value (std.fn) paired with its allocator.
+    /// A string's value (std._String_val) paired with its allocator.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 24)]
     [NativeCppClass]
-    internal struct fj
+    internal struct string_allocator_pair
     {
     }
 }

@@ -8,7 +8,7 @@ namespace std
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 1)]
     [NativeCppClass]
-    internal struct fu
+    internal struct allocator
     {
     }
 }
