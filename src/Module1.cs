@@ -561,7 +561,7 @@ internal partial class Module1 {
 	internal unsafe static opj_image_comptparm* GetComponentParametersAt(std.component_parameters_holder* p, uint _Idx) {
 		// Component parameter records are taken to be 36 bytes each. For example, index 2 is at
 		// base + 72.
-		return (opj_image_comptparm*)((nint)(_Idx * 36u) + *(nint*)p);
+		return (opj_image_comptparm*)((nint)(_Idx * (uint)sizeof(opj_image_comptparm)) + *(nint*)p);
 	}
 
 	internal unsafe static void DestroyComponentParameters(std.component_parameters_holder* p) {

@@ -19,8 +19,7 @@ namespace jp2lib
         /// </summary>
         public WPFBitmapCreationStrategy()
         {
-            System.Windows.Media.PixelFormat @default = PixelFormats.Default;
-            this._imagePixelFormat = @default;
+            this._imagePixelFormat = PixelFormats.Default;
             this._finalBitmap = null;
         }
 
@@ -28,13 +27,11 @@ namespace jp2lib
         {
             if (is32bitARGB)
             {
-                System.Windows.Media.PixelFormat bgra = PixelFormats.Bgra32;
-                this._imagePixelFormat = bgra;
+                this._imagePixelFormat = PixelFormats.Bgra32;
             }
             else
             {
-                System.Windows.Media.PixelFormat gray = PixelFormats.Gray8;
-                this._imagePixelFormat = gray;
+                this._imagePixelFormat = PixelFormats.Gray8;
             }
         }
 
@@ -42,8 +39,7 @@ namespace jp2lib
         public override unsafe bool IsIllegalFormat()
         {
             bool result;
-            System.Windows.Media.PixelFormat @default = PixelFormats.Default;
-            if (this._img != (opj_image*)0 && !(this._imagePixelFormat == @default))
+            if (this._img != (opj_image*)0 && !(this._imagePixelFormat == PixelFormats.Default))
             {
                 result = false;
             }
@@ -59,9 +55,9 @@ namespace jp2lib
             if (this._img != (opj_image*)0)
             {
                 // Bytes per pixel rounded up: 1 for Gray8, 4 for Bgra32.
-                int num = (this._imagePixelFormat.BitsPerPixel + 7) / 8;
+                int bytesPerPixel = (this._imagePixelFormat.BitsPerPixel + 7) / 8;
                 // Row size is padded to a multiple of 4; e.g. width 10 in Gray8 gives stride 12.
-                this._stride = checked((int)((((long)this._w * num + 3) >> 2) << 2));
+                this._stride = checked((int)((((long)this._w * bytesPerPixel + 3) >> 2) << 2));
             }
         }
 
@@ -74,13 +70,13 @@ namespace jp2lib
         {
             IntPtr scan0;
             int stride;
-            uint num;
+            uint height;
             scan0 = new IntPtr((void*)this._dataOfImage);
             stride = this._stride;
-            num = this._h;
+            height = this._h;
             // Buffer size is height times stride, checked so that overflow throws; no palette is
             // passed because neither format is indexed.
-            _finalBitmap = BitmapSource.Create((int)this._w, (int)num, 96.0, 96.0, this._imagePixelFormat, null, scan0, checked((int)num * stride), stride);
+            _finalBitmap = BitmapSource.Create((int)this._w, (int)height, 96.0, 96.0, this._imagePixelFormat, null, scan0, checked((int)height * stride), stride);
         }
 
         /// <summary>
